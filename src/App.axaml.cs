@@ -8,7 +8,7 @@ using ClipCanvas.Services;
 using ClipCanvas.ViewModels;
 using ClipCanvas.Views;
 using Serilog;
-using VelroRo.AutoUpdate;
+using TomLabs.AutoUpdate;
 using VelroRo.UiAutomation;
 
 namespace ClipCanvas;

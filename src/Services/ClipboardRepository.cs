@@ -184,6 +184,7 @@ public sealed partial class ClipboardRepository
                 GroupName = item.GroupName,
                 IsPinned = item.IsPinned,
                 CapturedAt = item.CapturedAt,
+                ImageHash = item.ImageHash,
                 ImageFile = fileName,
                 ImageWidth = size.Value.Width,
                 ImageHeight = size.Value.Height,

@@ -124,6 +124,9 @@ public partial class MainWindowViewModel : ViewModelBase
 
 	public ObservableCollection<ClipboardItem> QuickItems { get; } = [];
 
+	/// <summary>The quick picker's footer: how many of the history its list shows.</summary>
+	public string QuickFooterText => $"{QuickItems.Count} z {TotalCount}";
+
 	[ObservableProperty]
 	[NotifyPropertyChangedFor(nameof(ShowInspector))]
 	private int selectedTabIndex;
@@ -697,6 +700,7 @@ public partial class MainWindowViewModel : ViewModelBase
 		SelectedItem = selected is not null && QuickItems.Contains(selected)
 			? selected
 			: QuickItems.FirstOrDefault() ?? selected;
+		OnPropertyChanged(nameof(QuickFooterText));
 	}
 
 	private static bool Matches(ClipboardItem item, string query) =>

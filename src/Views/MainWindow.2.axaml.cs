@@ -5,14 +5,14 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
-using Projektanker.Icons.Avalonia;
+using IconControl = Projektanker.Icons.Avalonia.Icon;
 
 namespace ClipCanvas.Views;
 
 public partial class MainWindow : Window
 {
     /// <summary>
-    /// Both arguments are ignored; each row gets its values only from Icon, Title and Detail
+    /// Both arguments are ignored; each row gets its values only from Icon, Name and Count
     /// bindings on its data context.
     /// </summary>
     private static readonly FuncDataTemplate<object> EntryRowTemplate =
@@ -30,13 +30,13 @@ public partial class MainWindow : Window
             ColumnDefinitions = new ColumnDefinitions("18,8,*,Auto")
         };
 
-        var icon = new Icon
+        var icon = new IconControl
         {
             FontSize = 11d,
             HorizontalAlignment = HorizontalAlignment.Center
         };
         Grid.SetColumn(icon, 0);
-        icon.Bind(Icon.ValueProperty, new Binding("Icon"));
+        icon.Bind(IconControl.ValueProperty, new Binding("Icon"));
         // Dynamic resource, so the colour follows theme changes after the row exists.
         icon.Bind(TemplatedControl.ForegroundProperty, new DynamicResourceExtension("TextMutedBrush"));
         grid.Children.Add(icon);
@@ -49,7 +49,7 @@ public partial class MainWindow : Window
             VerticalAlignment = VerticalAlignment.Center
         };
         Grid.SetColumn(title, 2);
-        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        title.Bind(TextBlock.TextProperty, new Binding("Name"));
         grid.Children.Add(title);
 
         var detail = new TextBlock
@@ -60,7 +60,7 @@ public partial class MainWindow : Window
         Grid.SetColumn(detail, 3);
         detail.Classes.Add("mono");
         detail.Classes.Add("muted");
-        detail.Bind(TextBlock.TextProperty, new Binding("Detail"));
+        detail.Bind(TextBlock.TextProperty, new Binding("Count"));
         grid.Children.Add(detail);
 
         return grid;

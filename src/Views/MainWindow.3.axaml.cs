@@ -16,20 +16,8 @@ using FontIcon = Projektanker.Icons.Avalonia.Icon;
 namespace ClipCanvas.Views;
 
 public partial class MainWindow : Window {
-    public MainWindow() {
-        InitializeComponent();
-    }
-
-    void OnCardDoubleTapped(object? sender, TappedEventArgs e) {
-        // Acts on the view model's current selection, not the tapped row; other kinds ignore the
-        // double tap.
-        if (DataContext is MainWindowViewModel vm && vm.SelectedItem is ClipboardItem item &&
-            (item.Kind == ClipKind.Image || item.Kind == ClipKind.File || item.Kind == ClipKind.Folder))
-            vm.ArrangeCommand.Execute(null);
-    }
-
     /// <summary>
-    /// Builds one group card; its bindings resolve Icon, Title, Subtitle, Count and Items against
+    /// Builds one group card; its bindings resolve Icon, Name, Description, TotalCount and Items against
     /// the group in the card's data context.
     /// </summary>
     Control BuildGroupCard() {
@@ -68,7 +56,7 @@ public partial class MainWindow : Window {
             FontWeight = FontWeight.SemiBold,
             TextTrimming = TextTrimming.CharacterEllipsis
         };
-        title[!TextBlock.TextProperty] = new Binding("Title");
+        title[!TextBlock.TextProperty] = new Binding("Name");
         titles.Children.Add(title);
 
         var subtitle = new TextBlock {
@@ -76,7 +64,7 @@ public partial class MainWindow : Window {
             TextTrimming = TextTrimming.CharacterEllipsis
         };
         subtitle.Classes.Add("muted");
-        subtitle[!TextBlock.TextProperty] = new Binding("Subtitle");
+        subtitle[!TextBlock.TextProperty] = new Binding("Description");
         titles.Children.Add(subtitle);
 
         var count = new TextBlock {
@@ -86,7 +74,7 @@ public partial class MainWindow : Window {
         count.Classes.Add("mono");
         count.Classes.Add("muted");
         Grid.SetColumn(count, 3);
-        count[!TextBlock.TextProperty] = new Binding("Count");
+        count[!TextBlock.TextProperty] = new Binding("TotalCount");
         headerGrid.Children.Add(count);
 
         var list = new ListBox { Margin = new Thickness(0, 4, 0, 4) };

@@ -86,7 +86,7 @@ public partial class MainWindow : Window
         Grid.SetColumn(time, 3);
         time.Classes.Add("faint");
         time.FontSize = 10.5;
-        time.Bind(TextBlock.TextProperty, new Binding("TimeText"));
+        time.Bind(TextBlock.TextProperty, new Binding("TimeLabel"));
         time.VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center;
         root.Children.Add(time);
 

@@ -28,13 +28,13 @@ public partial class MainWindow : Window
             cost.Classes.Add("mono");
             cost.Classes.Add("faint");
             cost.FontSize = 11d;
-            cost.Bind(TextBlock.TextProperty, new Binding("Cost"));
+            cost.Bind(TextBlock.TextProperty, new Binding("Time"));
 
             var elapsed = new TextBlock();
             grid.Children.Add(elapsed);
             Grid.SetColumn(elapsed, 1);
             elapsed.FontSize = 11d;
-            elapsed.Bind(TextBlock.TextProperty, new Binding("Elapsed"));
+            elapsed.Bind(TextBlock.TextProperty, new Binding("LevelCode"));
             elapsed.Classes.Add("mono");
             elapsed.Classes.Add("muted");
             // Each flag toggles its own class independently, so a row with both IsError and
@@ -48,7 +48,7 @@ public partial class MainWindow : Window
             gateway.Classes.Add("mono");
             gateway.Classes.Add("secondary");
             gateway.FontSize = 11d;
-            gateway.Bind(TextBlock.TextProperty, new Binding("Gateway"));
+            gateway.Bind(TextBlock.TextProperty, new Binding("Source"));
             gateway.TextTrimming = TextTrimming.CharacterEllipsis;
 
             var preview = new TextBlock();
@@ -56,11 +56,11 @@ public partial class MainWindow : Window
             Grid.SetColumn(preview, 3);
             preview.Classes.Add("mono");
             preview.FontSize = 11d;
-            preview.Bind(TextBlock.TextProperty, new Binding("Preview"));
+            preview.Bind(TextBlock.TextProperty, new Binding("Message"));
             preview.TextTrimming = TextTrimming.CharacterEllipsis;
-            // The tooltip binds the same Preview value, so the full text stays readable after
+            // The tooltip binds the same Message value, so the full text stays readable after
             // ellipsis trimming.
-            preview.Bind(ToolTip.TipProperty, new Binding("Preview"));
+            preview.Bind(ToolTip.TipProperty, new Binding("Message"));
 
             return grid;
         }
@@ -91,7 +91,7 @@ public partial class MainWindow : Window
             size.FontSize = 10.5;
             // N0 adds the current culture's group separators and drops decimals, e.g. 1234567
             // becomes "1,234,567 B" under en-US.
-            size.Bind(TextBlock.TextProperty, new Binding("Size") { StringFormat = "{0:N0} B" });
+            size.Bind(TextBlock.TextProperty, new Binding("Length") { StringFormat = "{0:N0} B" });
 
             return grid;
         }

@@ -70,7 +70,7 @@ public partial class MainWindow : Window
             VerticalAlignment = VerticalAlignment.Center,
         };
         Grid.SetColumn(description, 4);
-        description.Bind(TextBlock.TextProperty, new Binding("Description"));
+        description.Bind(TextBlock.TextProperty, new Binding("Hint"));
         row.Children.Add(description);
 
         // The category has no trimming and always shows in full.
@@ -81,7 +81,7 @@ public partial class MainWindow : Window
             VerticalAlignment = VerticalAlignment.Center,
         };
         Grid.SetColumn(category, 5);
-        category.Bind(TextBlock.TextProperty, new Binding("Category"));
+        category.Bind(TextBlock.TextProperty, new Binding("Group"));
         row.Children.Add(category);
 
         var shortcutText = new TextBlock();

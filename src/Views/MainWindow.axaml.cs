@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
@@ -31,6 +32,14 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+
+        // Each list takes the row or card template that the other MainWindow pieces build.
+        GroupsList.ItemTemplate = EntryRowTemplate;
+        GroupCards.ItemsPanel = EntryPanelTemplate;
+        GroupCards.ItemTemplate = new FuncDataTemplate<ClipboardGroup>((_, _) => BuildGroupCard());
+        LogList.ItemTemplate = new FuncDataTemplate<LogEntry>((_, _) => (Control)XamlClosure_3.Build_5(null));
+        LogFilesList.ItemTemplate = new FuncDataTemplate<FileInfo>((_, _) => (Control)XamlClosure_3.Build_6(null));
+        PaletteList.ItemTemplate = new FuncDataTemplate<PaletteItem>((_, _) => BuildCommandRow());
 
         // Registered as a tunnel handler so it sees keys before the focused control, including
         // text boxes; OnKeyDown bubbles and only gets keys that nothing has handled yet.
