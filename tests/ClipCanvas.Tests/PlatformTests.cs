@@ -6,6 +6,24 @@ namespace ClipCanvas.Tests;
 public class PlatformTests
 {
     [Fact]
+    public void Health_AnswersWithTheVersionAndExitsZero()
+    {
+        var output = new StringWriter();
+        var console = Console.Out;
+        Console.SetOut(output);
+        try
+        {
+            Assert.Equal(0, Program.Main(["--health"]));
+        }
+        finally
+        {
+            Console.SetOut(console);
+        }
+
+        Assert.Equal($$"""{"status":"Healthy","version":"{{AppInfo.Version}}","app":"clipcanvas"}""", output.ToString().Trim());
+    }
+
+    [Fact]
     public void StartWithWindows_RegistersTheExecutableAndRevertsWhenItCannot()
     {
         var registry = new MemoryStartupRegistry();
