@@ -8,7 +8,7 @@ public sealed partial class ClipboardRepository
     /// Width and height from a PNG file's IHDR chunk, without decoding the picture; null for a file that is not a
     /// PNG or cannot be read.
     /// </summary>
-    private static (int Width, int Height)? ReadPngSize(string path)
+    internal static (int Width, int Height)? ReadPngSize(string path)
     {
         try
         {

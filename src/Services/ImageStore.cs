@@ -1,4 +1,3 @@
-using System.Buffers.Binary;
 using System.IO;
 using Avalonia.Media.Imaging;
 using Serilog;
@@ -61,10 +60,9 @@ public static class ImageStore
         var path = PathFor(fileName);
         try
         {
-            var bytes = File.ReadAllBytes(path);
-            using var stream = new MemoryStream(bytes);
+            using var stream = File.OpenRead(path);
             // Stored files are PNGs, whose IHDR gives the width without decoding; DecodeToWidth would also enlarge.
-            return PngWidth(bytes) > width
+            return ClipboardRepository.ReadPngSize(path)?.Width > width
                 ? Bitmap.DecodeToWidth(stream, width)
                 : new Bitmap(stream);
         }
@@ -93,10 +91,4 @@ public static class ImageStore
 
         return new PixelImage(info.Width, info.Height, pixels);
     }
-
-    /// <summary>Width from the IHDR chunk, or 0 for something that is not a PNG.</summary>
-    private static int PngWidth(byte[] bytes) =>
-        bytes.Length >= 24 && bytes[1] == 'P' && bytes[2] == 'N' && bytes[3] == 'G'
-            ? BinaryPrimitives.ReadInt32BigEndian(bytes.AsSpan(16))
-            : 0;
 }
