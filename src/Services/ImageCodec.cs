@@ -149,8 +149,9 @@ public static class ImageCodec
             }
         }
 
-        // 32-bit BI_RGB leaves the fourth byte unused by tradition; if nothing set it, the picture is opaque.
-        if (bitCount == 32 && compression == BiRgb && !anyAlpha)
+        // Many programs leave the fourth byte of a 32-bit DIB unused, with or without an alpha mask;
+        // if nothing set it, the picture is opaque.
+        if (bitCount == 32 && !anyAlpha)
         {
             for (var i = 3; i < pixels.Length; i += 4)
             {

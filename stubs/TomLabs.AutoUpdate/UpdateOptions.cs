@@ -28,12 +28,12 @@ public sealed class ManifestSource(Func<UpdateChannel, Uri> resolve)
     public Uri Resolve(UpdateChannel channel) => resolve(channel);
 }
 
-/// <summary>What the app tells the updater.</summary>
-public sealed class UpdateOptions(string appName, ManifestSource manifest)
+/// <summary>What the app tells the updater; the stand-in has no use for the app name.</summary>
+public sealed class UpdateOptions
 {
-    public string AppName { get; } = appName;
+    public UpdateOptions(string appName, ManifestSource manifest) => Manifest = manifest;
 
-    public ManifestSource Manifest { get; } = manifest;
+    public ManifestSource Manifest { get; }
 
     /// <summary>The saved channel; null means Stable.</summary>
     public UpdateChannel? Channel { get; init; }

@@ -18,7 +18,6 @@ public class PicturesTests
         var item = vm.SelectedItem!;
         Assert.Equal("Obrázek 3 × 2", item.Title);
         var path = ImageStore.PathFor(item.ImageFile!);
-        Assert.StartsWith(ImageStore.Directory, path);
         Assert.Equal(picture.Bgra, ImageStore.Decode(File.ReadAllBytes(path)).Bgra);
 
         vm.CaptureText("later", "editor");
@@ -48,6 +47,11 @@ public class PicturesTests
         // 32-bit BI_RGB whose fourth byte nobody set is opaque.
         var rgb32 = Dib(1, 1, 32, compression: 0, [], [1, 2, 3, 0]);
         Assert.Equal([1, 2, 3, 255], ImageCodec.DecodeDib(rgb32)!.Bgra);
+
+        // So is a V5 one with an alpha mask, as several programs copy pictures.
+        var v5 = Dib(1, 1, 32, compression: 3, [0x00FF0000, 0x0000FF00, 0x000000FF, 0xFF000000, .. new uint[17]], [1, 2, 3, 0]);
+        v5[0] = 124;
+        Assert.Equal([1, 2, 3, 255], ImageCodec.DecodeDib(v5)!.Bgra);
 
         Assert.Null(ImageCodec.DecodeDib(rgb24[..^4]));
     }

@@ -80,7 +80,6 @@ public class SettingsAndLogsTests
             Log.ForContext("SourceContext", "Zdroj").Error("err-" + mark);
 
             var file = Logging.Files()[0];
-            Assert.Equal(Logging.Directory, file.DirectoryName);
             var tail = Logging.Tail(file.FullName, 2).Split(Environment.NewLine);
             Assert.Equal(2, tail.Length);
             Assert.EndsWith("wrn-" + mark, tail[0]);

@@ -38,9 +38,23 @@ public class WindowTests
             window.KeyPressQwerty(PhysicalKey.Escape, RawInputModifiers.None);
             Assert.False(vm.Palette.IsOpen);
 
+            // Escape steps out of the filter box, then clears the filter, then the selection.
+            window.KeyPressQwerty(PhysicalKey.F, RawInputModifiers.Control);
+            window.KeyTextInput("okno");
+            Assert.Equal("okno", vm.CanvasFilter);
+            window.KeyPressQwerty(PhysicalKey.Escape, RawInputModifiers.None);
+            Assert.Same(window.GroupsList, window.FocusManager!.GetFocusedElement());
+            Assert.Equal("okno", vm.CanvasFilter);
+            window.KeyPressQwerty(PhysicalKey.Escape, RawInputModifiers.None);
+            Assert.Empty(vm.CanvasFilter);
+            Assert.NotNull(vm.SelectedItem);
+            window.KeyPressQwerty(PhysicalKey.Escape, RawInputModifiers.None);
+            Assert.Null(vm.SelectedItem);
+
             vm.RequestPicker();
             Dispatcher.UIThread.RunJobs();
-            Assert.NotNull(window.PickerPosition);
+            window.PickerWheel(-1);
+            Assert.Same(vm.QuickItems[0], vm.SelectedItem);
             window.PickerWheel(-1);
             Assert.Same(vm.QuickItems[1], vm.SelectedItem);
         }
