@@ -112,10 +112,10 @@ public static partial class ClipboardClassifier
 
     /// <summary>
     /// Either an optional 2–10 letter prefix and dash, then four or more letters or digits, then
-    /// dash-joined groups of at least two; or eight hex digits, a dash and 13 or more hex digits or
-    /// dashes.
+    /// dash-joined groups of at least two, but not a plain word or number; or eight hex digits, a
+    /// dash and 13 or more hex digits or dashes.
     /// </summary>
-    [GeneratedRegex(@"^([A-Z]{2,10}-)?[A-Z0-9]{4,}(-[A-Z0-9]{2,})*$|^[0-9a-f]{8}-[0-9a-f-]{13,}$", RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"^(?![A-Z]+$|[0-9]+$)([A-Z]{2,10}-)?[A-Z0-9]{4,}(-[A-Z0-9]{2,})*$|^[0-9a-f]{8}-[0-9a-f-]{13,}$", RegexOptions.IgnoreCase)]
     private static partial Regex IdentifierRegex();
 
     [GeneratedRegex(@"\s+")]

@@ -32,7 +32,7 @@ public static class ClipboardPrivacy
     /// including an empty one ‚ÄĒ allows it.
     /// </summary>
     public static bool IsHistoryOptOut(byte[]? value) =>
-        value is null || value.Length < 4 || BitConverter.ToInt32(value) == 0;
+        value is null || value.Length >= 4 && BitConverter.ToInt32(value) == 0;
 
     /// <param name="formats">Avalonia's <c>DataFormat.Identifier</c> strings.</param>
     public static bool IsMarkedPrivate(IEnumerable<string>? formats) =>

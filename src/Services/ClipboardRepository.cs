@@ -136,7 +136,7 @@ public sealed partial class ClipboardRepository
         var unpinned = all.Where(i => !i.IsPinned)
             .OrderByDescending(i => i.CapturedAt)
             .Where(i => !i.IsImage || ++images <= MaxImages)
-            .Take(Math.Max(0, MaxItems - pinned.Count));
+            .Take(MaxItems);
         var keep = new HashSet<ClipboardItem>(pinned.Concat(unpinned));
         // Survivors keep their original order, not the newest-first order used for choosing.
         return all.Where(keep.Contains).ToList();

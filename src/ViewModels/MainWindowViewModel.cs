@@ -545,9 +545,11 @@ public partial class MainWindowViewModel : ViewModelBase
 		if (value?.ImageFile is not null && value.ImageFile == _selectedImageFile) return;
 
 		_selectedImageFile = value?.ImageFile;
+		var previous = SelectedImage;
 		SelectedImage = value?.ImageFile is { } file
 			? ImageStore.LoadThumbnail(file, Math.Clamp(value.ImageWidth, 1, 720))
 			: null;
+		previous?.Dispose();
 	}
 
 	public string ThemeMode => ThemeModes.Normalize(Settings.Theme);

@@ -79,7 +79,7 @@ public class CaptureTests
     }
 
     [Fact]
-    public void Trim_CapsPicturesSeparately()
+    public void Trim_KeepsPinnedOnTopAndCapsPicturesSeparately()
     {
         var start = DateTimeOffset.Now;
         var pictures = Enumerable.Range(0, ClipboardRepository.MaxImages + 1)
@@ -92,6 +92,12 @@ public class CaptureTests
         Assert.Equal(ClipboardRepository.MaxImages, kept.Count(i => i.IsImage));
         Assert.DoesNotContain(pictures[0], kept);
         Assert.Contains(text, kept);
+
+        // Pinned items come on top of the limit, so a full history of texts loses none to them.
+        var pinned = new ClipboardItem { Content = "připnuto", IsPinned = true };
+        var texts = Enumerable.Range(0, ClipboardRepository.MaxItems)
+            .Select(i => new ClipboardItem { Content = $"text {i}", CapturedAt = start.AddMinutes(i) });
+        Assert.Equal(ClipboardRepository.MaxItems + 1, ClipboardRepository.Trim([pinned, .. texts]).Count);
     }
 
     [Fact]
