@@ -33,7 +33,7 @@ public partial class MainWindow : Window
     {
         InitializeComponent();
 
-        // Each list takes the row or card template that the other MainWindow pieces build.
+        // Each list takes the row or card template that the other MainWindow partial files build.
         GroupsList.ItemTemplate = EntryRowTemplate;
         GroupCards.ItemsPanel = EntryPanelTemplate;
         GroupCards.ItemTemplate = new FuncDataTemplate<ClipboardGroup>((_, _) => BuildGroupCard());
