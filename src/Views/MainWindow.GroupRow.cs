@@ -15,13 +15,13 @@ public partial class MainWindow : Window
     /// Both arguments are ignored; each row gets its values only from Icon, Name and Count
     /// bindings on its data context.
     /// </summary>
-    private static readonly FuncDataTemplate<object> EntryRowTemplate =
-        new FuncDataTemplate<object>((_, _) => BuildEntryRow());
+    private static readonly FuncDataTemplate<object> GroupRowTemplate =
+        new FuncDataTemplate<object>((_, _) => BuildGroupRow());
 
-    private static readonly ITemplate<Panel?> EntryPanelTemplate =
+    private static readonly ITemplate<Panel?> CardPanelTemplate =
         new FuncTemplate<Panel?>(() => new WrapPanel { Orientation = Orientation.Horizontal });
 
-    private static Control BuildEntryRow()
+    private static Control BuildGroupRow()
     {
         // Column 1 stays empty as an 8-pixel gap; the star column gets whatever the Auto detail
         // leaves, so long titles trim.

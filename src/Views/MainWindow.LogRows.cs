@@ -1,4 +1,3 @@
-using System;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
@@ -7,13 +6,12 @@ namespace ClipCanvas.Views;
 
 public partial class MainWindow : Window
 {
-    private partial class XamlClosure_3
+    private static class LogRows
     {
-        public static object Build_5(IServiceProvider? serviceProvider)
+        public static Control BuildLogEntryRow()
         {
             var grid = new Grid();
             var columns = new ColumnDefinitions();
-            columns.Capacity = 4;
             // The fixed columns total 218 px. The star column gets whatever width remains, and
             // nothing once the row is narrower.
             columns.Add(new ColumnDefinition(new GridLength(92d, GridUnitType.Pixel)));
@@ -22,54 +20,53 @@ public partial class MainWindow : Window
             columns.Add(new ColumnDefinition(new GridLength(1d, GridUnitType.Star)));
             grid.ColumnDefinitions = columns;
 
-            var cost = new TextBlock();
-            grid.Children.Add(cost);
-            Grid.SetColumn(cost, 0);
-            cost.Classes.Add("mono");
-            cost.Classes.Add("faint");
-            cost.FontSize = 11d;
-            cost.Bind(TextBlock.TextProperty, new Binding("Time"));
+            var time = new TextBlock();
+            grid.Children.Add(time);
+            Grid.SetColumn(time, 0);
+            time.Classes.Add("mono");
+            time.Classes.Add("faint");
+            time.FontSize = 11d;
+            time.Bind(TextBlock.TextProperty, new Binding("Time"));
 
-            var elapsed = new TextBlock();
-            grid.Children.Add(elapsed);
-            Grid.SetColumn(elapsed, 1);
-            elapsed.FontSize = 11d;
-            elapsed.Bind(TextBlock.TextProperty, new Binding("LevelCode"));
-            elapsed.Classes.Add("mono");
-            elapsed.Classes.Add("muted");
+            var level = new TextBlock();
+            grid.Children.Add(level);
+            Grid.SetColumn(level, 1);
+            level.FontSize = 11d;
+            level.Bind(TextBlock.TextProperty, new Binding("LevelCode"));
+            level.Classes.Add("mono");
+            level.Classes.Add("muted");
             // Each flag toggles its own class independently, so a row with both IsError and
             // IsWarning true carries both classes.
-            elapsed.BindClass("error", new Binding("IsError"), null);
-            elapsed.BindClass("warn", new Binding("IsWarning"), null);
+            level.BindClass("error", new Binding("IsError"), null);
+            level.BindClass("warn", new Binding("IsWarning"), null);
 
-            var gateway = new TextBlock();
-            grid.Children.Add(gateway);
-            Grid.SetColumn(gateway, 2);
-            gateway.Classes.Add("mono");
-            gateway.Classes.Add("secondary");
-            gateway.FontSize = 11d;
-            gateway.Bind(TextBlock.TextProperty, new Binding("Source"));
-            gateway.TextTrimming = TextTrimming.CharacterEllipsis;
+            var source = new TextBlock();
+            grid.Children.Add(source);
+            Grid.SetColumn(source, 2);
+            source.Classes.Add("mono");
+            source.Classes.Add("secondary");
+            source.FontSize = 11d;
+            source.Bind(TextBlock.TextProperty, new Binding("Source"));
+            source.TextTrimming = TextTrimming.CharacterEllipsis;
 
-            var preview = new TextBlock();
-            grid.Children.Add(preview);
-            Grid.SetColumn(preview, 3);
-            preview.Classes.Add("mono");
-            preview.FontSize = 11d;
-            preview.Bind(TextBlock.TextProperty, new Binding("Message"));
-            preview.TextTrimming = TextTrimming.CharacterEllipsis;
+            var message = new TextBlock();
+            grid.Children.Add(message);
+            Grid.SetColumn(message, 3);
+            message.Classes.Add("mono");
+            message.FontSize = 11d;
+            message.Bind(TextBlock.TextProperty, new Binding("Message"));
+            message.TextTrimming = TextTrimming.CharacterEllipsis;
             // The tooltip binds the same Message value, so the full text stays readable after
             // ellipsis trimming.
-            preview.Bind(ToolTip.TipProperty, new Binding("Message"));
+            message.Bind(ToolTip.TipProperty, new Binding("Message"));
 
             return grid;
         }
 
-        public static object Build_6(IServiceProvider? serviceProvider)
+        public static Control BuildLogFileRow()
         {
             var grid = new Grid();
             var columns = new ColumnDefinitions();
-            columns.Capacity = 2;
             columns.Add(new ColumnDefinition(new GridLength(1d, GridUnitType.Star)));
             columns.Add(new ColumnDefinition(new GridLength(0d, GridUnitType.Auto)));
             grid.ColumnDefinitions = columns;

@@ -34,11 +34,11 @@ public partial class MainWindow : Window
         InitializeComponent();
 
         // Each list takes the row or card template that the other MainWindow partial files build.
-        GroupsList.ItemTemplate = EntryRowTemplate;
-        GroupCards.ItemsPanel = EntryPanelTemplate;
+        GroupsList.ItemTemplate = GroupRowTemplate;
+        GroupCards.ItemsPanel = CardPanelTemplate;
         GroupCards.ItemTemplate = new FuncDataTemplate<ClipboardGroup>((_, _) => BuildGroupCard());
-        LogList.ItemTemplate = new FuncDataTemplate<LogEntry>((_, _) => (Control)XamlClosure_3.Build_5(null));
-        LogFilesList.ItemTemplate = new FuncDataTemplate<FileInfo>((_, _) => (Control)XamlClosure_3.Build_6(null));
+        LogList.ItemTemplate = new FuncDataTemplate<LogEntry>((_, _) => LogRows.BuildLogEntryRow());
+        LogFilesList.ItemTemplate = new FuncDataTemplate<FileInfo>((_, _) => LogRows.BuildLogFileRow());
         PaletteList.ItemTemplate = new FuncDataTemplate<PaletteItem>((_, _) => BuildCommandRow());
 
         // Registered as a tunnel handler so it sees keys before the focused control, including
