@@ -3,19 +3,19 @@ namespace ClipCanvas.Services;
 /// <summary>
 /// Tells "password manager" apart from a copy of passwords, because that is all the clipboard shows either way.
 ///
-/// The convention is small and everyone follows it: the source puts an extra flavour on the clipboard ‚ÄĒ
+/// The convention is small and everyone follows it: the source puts an extra flavour on the clipboard —
 /// one that earns nothing by being there, so nothing real carries it.
 /// </summary>
 public static class ClipboardPrivacy
 {
     /// <summary>
-    /// Zero for a password: 1Password, KeePassXC and LastPass all keep it out of clipboard history ï¬É¬ł that is the
+    /// Zero for a password: 1Password, KeePassXC and LastPass all keep it out of clipboard history — that is the
     /// whole reason they use it.
     /// </summary>
     public const string HistoryFormat = "CanIncludeInClipboardHistory";
 
     /// <summary>
-    /// Found by suffix, because Avalonia prepends its own prefix ‚ÄĒ it shows up as
+    /// Found by suffix, because Avalonia prepends its own prefix — it shows up as
     /// <c>application/x-ClipboardViewerIgnore</c>.
     ///
     /// <c>ExcludeClipboardContentFromMonitorProcessing</c> is the one Microsoft documents; the other is what it
@@ -28,8 +28,8 @@ public static class ClipboardPrivacy
     ];
 
     /// <summary>
-    /// Whether Windows may keep this clip. The value is a little-endian DWORD: zero forbids it, anything else ‚ÄĒ
-    /// including an empty one ‚ÄĒ allows it.
+    /// Whether Windows may keep this clip. The value is a little-endian DWORD: zero forbids it, anything else —
+    /// including an empty one — allows it.
     /// </summary>
     public static bool IsHistoryOptOut(byte[]? value) =>
         value is null || value.Length >= 4 && BitConverter.ToInt32(value) == 0;

@@ -18,7 +18,7 @@ public sealed partial class ClipboardRepository
     public const int MaxItems = 1000;
 
     /// <summary>
-    /// Up to 50 MB each, so the cap is what keeps the history file a few megabytes ‚ÄĒ and nothing removes a picture's
+    /// Up to 50 MB each, so the cap is what keeps the history file a few megabytes — and nothing removes a picture's
     /// own bytes later, because a pinned one can sit underneath any flood of text (<see cref="Trim"/>).
     /// </summary>
     public const int MaxImages = 50;
@@ -37,7 +37,7 @@ public sealed partial class ClipboardRepository
     private readonly object _saveLock = new();
 
     /// <summary>
-    /// Set when the file on disk was unreadable and saving was refused ‚ÄĒ this process starts empty and keeps the old
+    /// Set when the file on disk was unreadable and saving was refused — this process starts empty and keeps the old
     /// file. Deliberately never unset: clearing it on the next save would let the original failure delete everything
     /// captured since the app was started.
     /// </summary>
@@ -121,7 +121,7 @@ public sealed partial class ClipboardRepository
     }
 
     /// <summary>
-    /// Every pinned item plus the most recent <see cref="MaxItems"/> unpinned ones ‚ÄĒ the same rule for the window,
+    /// Every pinned item plus the most recent <see cref="MaxItems"/> unpinned ones — the same rule for the window,
     /// the file, and a file picked up afresh.
     ///
     /// Pictures are capped on their own: their bytes of the big ones live outside this file, so capping the count

@@ -4,7 +4,7 @@ namespace ClipCanvas.Services;
 public static class DataPaths
 {
     /// <summary>
-    /// Redirects all data ‚ÄĒ settings, history, the activity log and learned applications ‚ÄĒ to this directory.
+    /// Redirects all data — settings, history, the activity log and learned applications — to this directory.
     /// Without it they land in <c>%AppData%\ClipCanvas</c> for real.
     /// </summary>
     public const string DataDirectoryVariable = "CLIPCANVAS_DATA_DIR";
