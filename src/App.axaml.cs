@@ -215,7 +215,7 @@ public class App : Application
         // Opens the quick picker, optionally at x,y in physical pixels.
         server.Actions["picker"] = (_, arg) =>
         {
-            PixelRect? regionOn = null;
+            PixelRect? anchor = null;
             if (!string.IsNullOrWhiteSpace(arg))
             {
                 var parts = arg.Split(',', StringSplitOptions.TrimEntries);
@@ -225,10 +225,10 @@ public class App : Application
                 }
 
                 // A zero-size rectangle passes just the point.
-                regionOn = new PixelRect(x, y, 0, 0);
+                anchor = new PixelRect(x, y, 0, 0);
             }
 
-            window.OpenQuickPicker(regionOn);
+            window.OpenQuickPicker(anchor);
             return new
             {
                 open = true,
@@ -264,7 +264,7 @@ public class App : Application
     private void StartUpdater(IClassicDesktopStyleApplicationLifetime desktop)
     {
         // A blank or whitespace feed setting falls back to the default feed.
-        var feed = string.IsNullOrWhiteSpace(_settings.UpdateFeed) ? DefaultUpdateFeed : _settings.UpdateFeed!;
+        var feed = string.IsNullOrWhiteSpace(_settings.UpdateFeed) ? DefaultUpdateFeed : _settings.UpdateFeed;
         var options = new UpdateOptions(
             "ClipCanvas",
             new ManifestSource(channel => new Uri(

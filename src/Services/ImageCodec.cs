@@ -8,7 +8,7 @@ namespace ClipCanvas.Services;
 public static class ImageCodec
 {
     /// <summary>Above this a picture is refused: 50 million pixels is already 200 MB of BGRA.</summary>
-    private const long MaxPixels = 50_000_000;
+    public const long MaxPixels = 50_000_000;
 
     private const uint BiRgb = 0;
     private const uint BiBitfields = 3;

@@ -117,18 +117,16 @@ public partial class CommandPaletteViewModel : ObservableObject
 
         foreach (var item in vm.AllItems.Take(200))
         {
-            var captured = item;
-            _all.Add(new PaletteItem("Položka", captured.Icon, captured.Title,
-                $"{captured.GroupName} · {captured.SourceApp} · {captured.TimeLabel}", "",
-                () => { vm.SelectedTabIndex = 0; vm.Reveal(captured); }));
+            _all.Add(new PaletteItem("Položka", item.Icon, item.Title,
+                $"{item.GroupName} · {item.SourceApp} · {item.TimeLabel}", "",
+                () => { vm.SelectedTabIndex = 0; vm.Reveal(item); }));
         }
 
         foreach (var group in vm.SidebarGroups)
         {
-            var captured = group;
-            _all.Add(new PaletteItem("Skupina", captured.Icon, captured.Name,
-                $"{captured.Count} položek", "",
-                () => { vm.SelectedTabIndex = 0; vm.SelectedSidebarGroup = captured; }));
+            _all.Add(new PaletteItem("Skupina", group.Icon, group.Name,
+                $"{group.Count} položek", "",
+                () => { vm.SelectedTabIndex = 0; vm.SelectedSidebarGroup = group; }));
         }
 
         string[] tabs = ["Plátno", "Logy", "O aplikaci"];

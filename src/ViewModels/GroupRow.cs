@@ -3,4 +3,4 @@ namespace ClipCanvas.ViewModels;
 /// <summary>
 /// Supporting record for a virtual group in the sidebar.
 /// </summary>
-public sealed record GroupRow(string Key, string Name, string Icon, int Count);
+public sealed record GroupRow(string? Key, string Name, string Icon, int Count);

@@ -37,13 +37,13 @@ public partial class MainWindow : Window
         {
             Width = 10,
             Height = 10,
-            CornerRadius = new CornerRadius(2, 2, 2, 2)
+            CornerRadius = new CornerRadius(2)
         };
         swatch.Bind(Border.BackgroundProperty, new Binding("SwatchBrush"));
         swatch.Bind(Visual.IsVisibleProperty, new Binding("IsColor"));
         swatch.Bind(Border.BorderBrushProperty, new DynamicResourceExtension("HairlineStrongBrush"));
-        swatch.BorderThickness = new Thickness(1, 1, 1, 1);
-        swatch.VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center;
+        swatch.BorderThickness = new Thickness(1);
+        swatch.VerticalAlignment = VerticalAlignment.Center;
         badges.Children.Add(swatch);
 
         var thumb = new Border
@@ -68,7 +68,7 @@ public partial class MainWindow : Window
         };
         pin.Bind(TemplatedControl.ForegroundProperty, new DynamicResourceExtension("AccentBrush"));
         pin.Bind(Visual.IsVisibleProperty, new Binding("IsPinned"));
-        pin.VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center;
+        pin.VerticalAlignment = VerticalAlignment.Center;
         badges.Children.Add(pin);
 
         var preview = new TextBlock();
@@ -79,7 +79,7 @@ public partial class MainWindow : Window
         // Trimming works only because column 1 is star-sized; in an Auto column the text would be
         // measured at full width and never cut.
         preview.TextTrimming = TextTrimming.CharacterEllipsis;
-        preview.VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center;
+        preview.VerticalAlignment = VerticalAlignment.Center;
         root.Children.Add(preview);
 
         var time = new TextBlock();
@@ -87,7 +87,7 @@ public partial class MainWindow : Window
         time.Classes.Add("faint");
         time.FontSize = 10.5;
         time.Bind(TextBlock.TextProperty, new Binding("TimeLabel"));
-        time.VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center;
+        time.VerticalAlignment = VerticalAlignment.Center;
         root.Children.Add(time);
 
         return root;

@@ -95,7 +95,7 @@ public partial class MainWindow : Window {
             RoutingStrategies.Direct | RoutingStrategies.Bubble);
         list.AddHandler(InputElement.DoubleTappedEvent, OnCardDoubleTapped,
             RoutingStrategies.Direct | RoutingStrategies.Bubble);
-        list.ItemTemplate = new FuncDataTemplate<ClipboardItem>((item, _) => BuildClipRow());
+        list.ItemTemplate = new FuncDataTemplate<ClipboardItem>((_, _) => BuildClipRow());
         dock.Children.Add(list);
 
         return card;
